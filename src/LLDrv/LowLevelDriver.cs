@@ -222,6 +222,13 @@ namespace LLDrv
         }
     }
 
+	public enum CameraStates
+	{
+		Idle,
+		Exposing,
+		Reading
+	}
+
 	public unsafe partial class LowLevelDriver
 	{
 		private CameraSpecs Specs;
@@ -239,6 +246,26 @@ namespace LLDrv
 		private bool YCbCrOutput;
 
 		public bool IsOrionRelease;
+
+		/// <summary>
+		/// Opens the device and takes the specs of the model code that it reports. Any other code,
+		/// such as the 0 of a camera that does not answer, gives the guide camera's specs.
+		/// </summary>
+		public LowLevelDriver()
+		{
+			this.Init();
+			this.Specs = this.GetModel() switch
+			{
+				1 => new DeepSkyMono(),
+				2 => new DeepSkyColor(),
+				3 => new DeepSkyG4Mono(),
+				4 => new DeepSkyG4Color(),
+				101 => new LyubaMono(),
+				102 => new LyubaColor(),
+				_ => new CCDGuide()
+			};
+			this.SetReverseReadoutPins(this.Specs.ReverseReadoutPins);
+		}
 
 		/// <summary>
 		/// Allocates the native device block and constructs it in place. If the allocation returns
@@ -615,6 +642,34 @@ namespace LLDrv
 		public object GetImage()
 		{
 			return this.GetImage(0);
+		}
+
+		/// <summary>
+		/// Reads the rows that UpdateROI sent and returns int[Width, Height], indexed [x, y], without
+		/// the row it added. The timeout is in milliseconds; 0 waits as long as the exposure lasts.
+		/// A failed read stores a message for GetLastError and returns null.
+		/// </summary>
+		public object GetImage(int timeout)
+		{
+			int rows = (this.Height % 2 != 0 && (uint)DeviceNative.GetBinY(this.Device) <= 1u) ? this.Height + 1 : this.Height;
+			ushort[] pixels = new ushort[this.Width * rows];
+			fixed (ushort* buffer = pixels)
+			{
+				if (!DeviceNative.GetImage(this.Device, buffer, timeout))
+				{
+					this.LastError = "Image download failed.";
+					return null;
+				}
+			}
+			int[,] image = new int[this.Width, this.Height];
+			for (int y = 0; y < this.Height; y++)
+			{
+				for (int x = 0; x < this.Width; x++)
+				{
+					image[x, y] = pixels[y * this.Width + x];
+				}
+			}
+			return image;
 		}
 
 		public void EnterProgrammingMode()
