@@ -758,7 +758,7 @@ namespace LLDrv
 			}
 			byte* ptr3;
 			// A one-byte native buffer is zeroed before the read, so a read that writes nothing
-			// still gives 0.
+			// still gives 0, and freed after it.
 			byte* ptr2 = (byte*)DeviceNative.Allocate(1ul);
 			if (ptr2 != null)
 			{
@@ -771,15 +771,17 @@ namespace LLDrv
 			}
 			if (!DeviceNative.GetFirmware(this.Device, ptr3))
 			{
+				DeviceNative.Free(ptr3);
 				return null;
 			}
 			float value = (float)(*ptr3 / 100f);
+			DeviceNative.Free(ptr3);
 			return System.Convert.ToString(value);
 		}
 
 		/// <summary>
-		/// Reads the model code into a one-byte buffer zeroed beforehand. The code is returned even
-		/// if the native call did nothing.
+		/// Reads the model code into a one-byte buffer zeroed beforehand and freed afterwards. The
+		/// code is returned even if the native call did nothing.
 		/// </summary>
 		public byte GetModel()
 		{
@@ -795,7 +797,9 @@ namespace LLDrv
 				ptr = null;
 			}
 			DeviceNative.GetModel(this.Device, ptr);
-			return (byte)ptr[0];
+			byte model = (byte)ptr[0];
+			DeviceNative.Free(ptr);
+			return model;
 		}
 	}
 }
