@@ -756,27 +756,21 @@ namespace LLDrv
 			{
 				return null;
 			}
-			byte* ptr3;
 			// A one-byte native buffer is zeroed before the read, so a read that writes nothing
 			// still gives 0, and freed after it.
-			byte* ptr2 = (byte*)DeviceNative.Allocate(1ul);
-			if (ptr2 != null)
+			byte* buffer = (byte*)DeviceNative.Allocate(1ul);
+			if (buffer != null)
 			{
-				*ptr2 = 0;
-				ptr3 = ptr2;
+				*buffer = 0;
 			}
-			else
+			if (!DeviceNative.GetFirmware(this.Device, buffer))
 			{
-				ptr3 = null;
-			}
-			if (!DeviceNative.GetFirmware(this.Device, ptr3))
-			{
-				DeviceNative.Free(ptr3);
+				DeviceNative.Free(buffer);
 				return null;
 			}
-			float value = (float)(*ptr3 / 100f);
-			DeviceNative.Free(ptr3);
-			return System.Convert.ToString(value);
+			float firmware = *buffer / 100f;
+			DeviceNative.Free(buffer);
+			return Convert.ToString(firmware);
 		}
 
 		/// <summary>
@@ -785,20 +779,14 @@ namespace LLDrv
 		/// </summary>
 		public byte GetModel()
 		{
-			sbyte* ptr;
-			sbyte* ptr2 = (sbyte*)DeviceNative.Allocate(1ul);
-			if (ptr2 != null)
+			sbyte* buffer = (sbyte*)DeviceNative.Allocate(1ul);
+			if (buffer != null)
 			{
-				*ptr2 = 0;
-				ptr = ptr2;
+				*buffer = 0;
 			}
-			else
-			{
-				ptr = null;
-			}
-			DeviceNative.GetModel(this.Device, ptr);
-			byte model = (byte)ptr[0];
-			DeviceNative.Free(ptr);
+			DeviceNative.GetModel(this.Device, buffer);
+			byte model = (byte)*buffer;
+			DeviceNative.Free(buffer);
 			return model;
 		}
 	}
