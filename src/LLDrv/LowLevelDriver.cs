@@ -276,17 +276,17 @@ namespace LLDrv
 		{
 			// 536 bytes matches the declared size of USBDeviceInstance.
 			USBDeviceInstance* usbDeviceInstance = (USBDeviceInstance*)DeviceNative.Allocate(536ul);
-			bool value = false;
+			bool constructed = false;
 			USBDeviceInstance* device;
 			try
 			{
 				device = (usbDeviceInstance == null) ? null : DeviceNative.Construct(usbDeviceInstance);
-				value = true;
+				constructed = true;
 			}
 			finally
 			{
 				// This is still false only when Construct threw.
-				if (!value)
+				if (!constructed)
 				{
 					DeviceNative.Free(usbDeviceInstance);
 				}
