@@ -332,12 +332,11 @@ namespace LLDrv
 			{
 				throw new Exception("Invalid Binning values");
 			}
-			CameraSpecs specs = this.Specs;
-			if (x > (int)specs.MaxBinX || y > (int)specs.MaxBinY)
+			if (x > this.Specs.MaxBinX || y > this.Specs.MaxBinY)
 			{
 				throw new Exception("Invalid Binning values");
 			}
-			if (x != y && !specs.CanAsymmetricBin)
+			if (x != y && !this.Specs.CanAsymmetricBin)
 			{
 				throw new Exception("Invalid Binning values");
 			}
@@ -517,28 +516,27 @@ namespace LLDrv
 			{
 				throw new Exception("Invalid duration");
 			}
-			if (this.X < 0 || (int)(this.X) >= this.Specs.CameraXSize / (int)this.GetBinX())
+			if (this.X < 0 || this.X >= this.Specs.CameraXSize / this.GetBinX())
 			{
 				throw new Exception("Invalid x");
 			}
-			if (this.Y < 0 || (int)(this.Y) >= this.Specs.CameraYSize / (int)this.GetBinY())
+			if (this.Y < 0 || this.Y >= this.Specs.CameraYSize / this.GetBinY())
 			{
 				throw new Exception("Invalid y");
 			}
-			if ((int)(this.Width) <= 0 || (int)(this.Width) > this.Specs.CameraXSize / (int)this.GetBinX())
+			if (this.Width <= 0 || this.Width > this.Specs.CameraXSize / this.GetBinX())
 			{
 				throw new Exception("Invalid width");
 			}
-			if ((int)(this.Height) <= 0 || (int)(this.Height) > this.Specs.CameraYSize / (int)this.GetBinY())
+			if (this.Height <= 0 || this.Height > this.Specs.CameraYSize / this.GetBinY())
 			{
 				throw new Exception("Invalid height");
 			}
 			this.LastExposureDuration = duration;
-			this.StartTime = System.DateTime.Now;
+			this.StartTime = DateTime.Now;
 			// A failed start throws before IsFirstExposureDone is set. Earlier exposures still
 			// keep it true.
-			bool flag = DeviceNative.StartExposure(this.Device, (uint)duration);
-			if (!flag)
+			if (!DeviceNative.StartExposure(this.Device, (uint)duration))
 			{
 				throw new Exception("Start exposure failed.");
 			}
@@ -698,7 +696,7 @@ namespace LLDrv
 		{
 			if (DeviceNative.IsCoolingEnabled(this.Device))
 			{
-				return (uint)DeviceNative.GetCoolingDutyCycle(this.Device) / 50.0;
+				return DeviceNative.GetCoolingDutyCycle(this.Device) / 50.0;
 			}
 			return 0.0;
 		}
