@@ -453,17 +453,12 @@ namespace LLDrv
 			{
 				return -1;
 			}
-			int num = DeviceNative.GetHardwareVersion(this.Device);
-			int result;
-			if (num != -1)
+			int version = DeviceNative.GetHardwareVersion(this.Device);
+			if (version != -1)
 			{
-				result = num;
+				return version;
 			}
-			else
-			{
-				result = 41;
-			}
-			return result;
+			return 41;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
